@@ -1,0 +1,123 @@
+using LibreriaMulticast;
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Text.RegularExpressions;
+using System.Threading;
+using Xunit;
+
+namespace MulticastTests
+{
+	/// <summary>
+	/// Avvia i programmi compilati come farebbe un utente; va eseguito dentro la LAN sostitutiva
+	/// (stubs/lan.sh). I test stanno in una sola classe perché usano tutti la porta 2016.
+	/// </summary>
+	public class ProgrammiTest
+	{
+		static readonly string[] indirizzi = { "224.4.4.4", "224.5.5.5" };
+
+		/// <summary>
+		/// Processo di un programma con stdout e stderr raccolti in un unico testo
+		/// </summary>
+		sealed class Programma : IDisposable
+		{
+			readonly StringBuilder uscita = new StringBuilder();
+			public readonly Process Processo;
+
+			public Programma(string nome, params string[] prima)
+			{
+				ProcessStartInfo psi = new ProcessStartInfo(prima.Length > 0 ? prima[0] : "dotnet")
+				{
+					RedirectStandardInput = true,
+					RedirectStandardOutput = true,
+					RedirectStandardError = true,
+				};
+				for (int i = 1; i < prima.Length; i++) psi.ArgumentList.Add(prima[i]);
+				if (prima.Length > 0) psi.ArgumentList.Add("dotnet");
+				psi.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, nome + ".dll"));
+				Processo = Process.Start(psi);
+				DataReceivedEventHandler aggiungi = (s, e) => { if (e.Data != null) lock (uscita) uscita.Append(e.Data).Append('\n'); };
+				Processo.OutputDataReceived += aggiungi;
+				Processo.ErrorDataReceived += aggiungi;
+				Processo.BeginOutputReadLine();
+				Processo.BeginErrorReadLine();
+			}
+
+			public string Uscita { get { lock (uscita) return uscita.ToString(); } }
+
+			public void Attendi(string testo)
+			{
+				for (int i = 0; i < 200 && !Uscita.Contains(testo); i++) Thread.Sleep(100);
+				Assert.Contains(testo, Uscita);
+			}
+
+			public void Termina()
+			{
+				Assert.True(Processo.WaitForExit(30000), Uscita);
+				// Attende anche la fine della lettura asincrona dell'uscita
+				Processo.WaitForExit();
+			}
+
+			public void Dispose()
+			{
+				if (!Processo.HasExited) Processo.Kill(true);
+				Processo.Dispose();
+			}
+		}
+
+		static int Conta(string testo, string parte)
+		{
+			return Regex.Matches(testo, Regex.Escape(parte)).Count;
+		}
+
+		[Fact]
+		public void InviaMulticast_InviaUnDatagrammaAlGruppoScelto()
+		{
+			IPAddress ipLocale = UtilityMulticast.RicercaIpHostLAN();
+			Socket[] ricevitori = new Socket[indirizzi.Length];
+			for (int i = 0; i < indirizzi.Length; i++)
+			{
+				IPAddress gruppo = IPAddress.Parse(indirizzi[i]);
+				ricevitori[i] = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
+				ricevitori[i].SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
+				ricevitori[i].Bind(new IPEndPoint(gruppo, 2016));
+				ricevitori[i].SetSocketOption(SocketOptionLevel.IP, SocketOptionName.AddMembership, new MulticastOption(gruppo, ipLocale));
+				ricevitori[i].ReceiveTimeout = 2000;
+			}
+
+			using (Programma tx = new Programma("InviaMulticast"))
+			{
+				tx.Processo.StandardInput.Write("1\n2\nx\n0\n");
+				tx.Termina();
+				Assert.Equal(0, tx.Processo.ExitCode);
+
+				for (int i = 0; i < indirizzi.Length; i++)
+				{
+					byte[] buffer = new byte[2048];
+					int len = ricevitori[i].Receive(buffer);
+					string testo = Encoding.UTF8.GetString(buffer, 0, len);
+					Assert.Matches(@"^Test UDP del \d\d/\d\d/\d{4} \d{1,2}:\d\d:\d\d\.\d{3} da "
+						+ Regex.Escape(ipLocale.ToString()) + @":\d+ a " + Regex.Escape(indirizzi[i]) + ":2016$", testo);
+					Assert.Equal(1, Conta(tx.Uscita, testo));
+					// Nessun altro datagramma arriva al gruppo
+					Assert.Throws<SocketException>(() => ricevitori[i].Receive(buffer));
+					ricevitori[i].Dispose();
+				}
+			}
+		}
+
+		[Fact]
+		public void SenzaGateway_TerminaConMessaggio()
+		{
+			using (Programma tx = new Programma("InviaMulticast", "unshare", "--net"))
+			{
+				tx.Termina();
+				Assert.NotEqual(0, tx.Processo.ExitCode);
+				Assert.Contains("Nessuna interfaccia con gateway configurato.", tx.Uscita);
+			}
+		}
+	}
+}
