@@ -103,8 +103,9 @@ namespace LibreriaMulticast
 			// than one instance can receive the group traffic.
 			sck.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
 
-			//Mi metto in ascolto sull'indirizzo locale indicato
-			sck.Bind(new IPEndPoint(ipLocale, epMulticast.Port));
+			//Mi metto in ascolto sull'indirizzo locale indicato su Windows, altrove sull'indirizzo del gruppo:
+			//Linux consegna i datagrammi multicast solo ai socket legati al gruppo o all'indirizzo generico
+			sck.Bind(new IPEndPoint(OperatingSystem.IsWindows() ? ipLocale : epMulticast.Address, epMulticast.Port));
 
 			//per non bloccare il main thread
 			Task.Run(() =>

@@ -145,8 +145,8 @@ namespace RiceviMulticast {
 
 
         static void Main(string[] args) {
-            // Both listeners bind to this address and join their groups on it, so it must belong
-            // to the adapter the groups arrive on.
+            // Both listeners join their groups on this address (and on Windows bind to it), so it
+            // must belong to the adapter the groups arrive on.
             IPAddress ipLocale = UtilityMulticast.RicercaIpHostLAN();
 
             // gestire con un array i socket

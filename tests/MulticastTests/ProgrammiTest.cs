@@ -119,5 +119,35 @@ namespace MulticastTests
 				Assert.Contains("Nessuna interfaccia con gateway configurato.", tx.Uscita);
 			}
 		}
+
+		[Fact]
+		public void RiceviMulticast_StampaIMessaggiDiOgniGruppoFinoAInvio()
+		{
+			IPAddress ipLocale = UtilityMulticast.RicercaIpHostLAN();
+			using (Programma rx = new Programma("RiceviMulticast"))
+			{
+				rx.Attendi("Premere INVIO per chiudere i listener");
+				string[] attesi = new string[indirizzi.Length];
+				for (int i = 0; i < indirizzi.Length; i++)
+				{
+					IPEndPoint epMulticast = new IPEndPoint(IPAddress.Parse(indirizzi[i]), 2016);
+					string testo = UtilityMulticast.InviaMessaggio(epMulticast, ipLocale);
+					string mittente = Regex.Match(testo, " da (\\S+) a ").Groups[1].Value;
+					attesi[i] = string.Format("Messaggio da {0} a {1}\n{2}\n", mittente, epMulticast, testo);
+					rx.Attendi(attesi[i]);
+				}
+
+				rx.Processo.StandardInput.WriteLine();
+				rx.Attendi("Chiuso socket 224.4.4.4:2016\nChiuso socket 224.5.5.5:2016\n");
+				string tardivo = UtilityMulticast.InviaMessaggio(new IPEndPoint(IPAddress.Parse(indirizzi[0]), 2016), ipLocale);
+				Thread.Sleep(500);
+				rx.Processo.StandardInput.WriteLine();
+				rx.Termina();
+
+				Assert.Equal(0, rx.Processo.ExitCode);
+				foreach (string atteso in attesi) Assert.Equal(1, Conta(rx.Uscita, atteso));
+				Assert.DoesNotContain(tardivo, rx.Uscita);
+			}
+		}
 	}
 }
