@@ -1,5 +1,6 @@
 using LibreriaMulticast;
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Net;
@@ -29,15 +30,13 @@ namespace MulticastTests
 
 			public Programma(string nome, params string[] prima)
 			{
-				ProcessStartInfo psi = new ProcessStartInfo(prima.Length > 0 ? prima[0] : "dotnet")
+				List<string> comando = new List<string>(prima) { "dotnet", Path.Combine(AppContext.BaseDirectory, nome + ".dll") };
+				ProcessStartInfo psi = new ProcessStartInfo(comando[0], comando.GetRange(1, comando.Count - 1))
 				{
 					RedirectStandardInput = true,
 					RedirectStandardOutput = true,
 					RedirectStandardError = true,
 				};
-				for (int i = 1; i < prima.Length; i++) psi.ArgumentList.Add(prima[i]);
-				if (prima.Length > 0) psi.ArgumentList.Add("dotnet");
-				psi.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, nome + ".dll"));
 				Processo = Process.Start(psi);
 				DataReceivedEventHandler aggiungi = (s, e) => { if (e.Data != null) lock (uscita) uscita.Append(e.Data).Append('\n'); };
 				Processo.OutputDataReceived += aggiungi;
