@@ -9,6 +9,7 @@ using System.Text;
 namespace RiceviMulticast {
     class Program {
         static string[] indirizzi = new string[] { "224.4.4.4", "224.5.5.5" };
+        static object bloccoConsole = new object();
 
         /// <summary>
         /// Returns the first IPv4 address of the first adapter that has at least one gateway, or
@@ -136,11 +137,14 @@ namespace RiceviMulticast {
             }
             // Even index means yellow, odd means red. A destination not in the list leaves index
             // equal to indirizzi.Length (2), so it is printed in yellow like the first group.
-            Console.ForegroundColor = index % 2 == 0 ? ConsoleColor.Yellow : ConsoleColor.Red;
-            Console.WriteLine("Messaggio da {0} a {1}", epMittente, epDestinatario);
-            Console.ResetColor();
-            Console.WriteLine(msg);
-            Console.WriteLine();
+            // I due listener stampano da thread diversi: il blocco tiene insieme colore, intestazione e messaggio
+            lock (bloccoConsole) {
+                Console.ForegroundColor = index % 2 == 0 ? ConsoleColor.Yellow : ConsoleColor.Red;
+                Console.WriteLine("Messaggio da {0} a {1}", epMittente, epDestinatario);
+                Console.ResetColor();
+                Console.WriteLine(msg);
+                Console.WriteLine();
+            }
         }
 
 

@@ -148,5 +148,25 @@ namespace MulticastTests
 				Assert.DoesNotContain(tardivo, rx.Uscita);
 			}
 		}
+
+		[Fact]
+		public void RiceviMulticast_MessaggiInsiemeSuiDueGruppi_OgnunoColSuoColore()
+		{
+			IPAddress ipLocale = UtilityMulticast.RicercaIpHostLAN();
+			// Con l'uscita rediretta i colori (giallo 33, rosso 31, reset 39;49 per xterm) si scrivono solo così
+			using (Programma rx = new Programma("RiceviMulticast", "env", "TERM=xterm", "DOTNET_SYSTEM_CONSOLE_ALLOW_ANSI_COLOR_REDIRECTION=1"))
+			{
+				rx.Attendi("Premere INVIO per chiudere i listener");
+				string[] testi = new string[indirizzi.Length];
+				for (int i = 0; i < indirizzi.Length; i++)
+					testi[i] = UtilityMulticast.InviaMessaggio(new IPEndPoint(IPAddress.Parse(indirizzi[i]), 2016), ipLocale);
+				string[] colori = { "\u001b[33m", "\u001b[31m" };
+				for (int i = 0; i < indirizzi.Length; i++)
+				{
+					string mittente = Regex.Match(testi[i], " da (\\S+) a ").Groups[1].Value;
+					rx.Attendi(string.Format("{0}Messaggio da {1} a {2}:2016\n\u001b[39;49m{3}\n\n", colori[i], mittente, indirizzi[i], testi[i]));
+				}
+			}
+		}
 	}
 }
