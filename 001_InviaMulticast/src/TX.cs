@@ -18,7 +18,6 @@ namespace InviaMulticast
             string[] indirizzi = { "224.4.4.4", "224.5.5.5" };
             string mex = "";
             int sceltaInt;
-            string sceltaString;
             // Looked up once, so every send in the session uses the same interface.
             IPAddress localAddr = UtilityMulticast.RicercaIpHostLAN();
             do
